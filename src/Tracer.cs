@@ -1,0 +1,145 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace MetaVideoEditorEvolved.Helper
+{
+    public class Tracer
+    {
+        /// <summary>
+        /// Event ids written with each entry so error, information and success traces can be told
+        /// apart in the log.
+        /// </summary>
+        private const int ExceptionEvent = 1000;
+        private const int InformationEvent = 1001;
+        private const int NoteEvent = 1002;
+
+        private static Tracer tracer;
+        private TraceSource source;
+        private TracerLevel tracerLevel;
+        private string filename;
+
+        private static object syncRoot = new Object();
+
+        public static Tracer TracerInstance
+        {
+            get
+            {
+                // The null check is outside the lock, so two threads arriving together can each
+                // create an instance; the last one assigned wins.
+                if (tracer == null)
+                {
+                    lock (syncRoot)
+                    {
+                        tracer = new Tracer();
+                    }
+                }
+
+                return tracer;
+            }
+        }
+
+        public TracerLevel Level
+        {
+            get
+            {
+                return tracerLevel;
+            }
+            set
+            {
+                tracerLevel = value;
+            }
+        }  
+
+        /// <summary>
+        /// Entries go only to the listener added here, in Logs under the name plus ".txt".
+        /// </summary>
+        public string FileName
+        {
+            get
+            {
+                return filename;
+            }
+            set
+            {
+                this.filename = value;
+                // Clearing first means only one file receives traces at a time; setting the name
+                // again replaces the target file.
+                source.Listeners.Clear();
+                source.Listeners.Add(new TextWriterTraceListener(Path.Combine(ApplicationPath.Logs, filename + ".txt")));
+            }
+        }
+
+        private Tracer()
+        {
+            source = new TraceSource("MetaVideoEditorEvolved");
+            // The default level is Error, so information and success messages are dropped until
+            // Level is set to Verbose.
+            tracerLevel = TracerLevel.Error;
+            filename = string.Empty;
+        }
+
+        /// <summary>
+        /// Trace the error
+        /// </summary>
+        public void TraceError(Exception exception)
+        {
+            // Errors are written at both levels; only Verbose also writes information messages.
+            if (tracerLevel == TracerLevel.Verbose || tracerLevel == TracerLevel.Error)
+            {
+                source.TraceData(TraceEventType.Error, ExceptionEvent, exception);
+            }
+        }
+
+        /// <summary>
+        /// Trace the error with the message
+        /// </summary>
+        public void TraceError(string message, Exception exception)
+        {
+            if (tracerLevel == TracerLevel.Verbose || tracerLevel == TracerLevel.Error)
+            {
+                source.TraceData(TraceEventType.Error, ExceptionEvent, string.Format("{0} - Exception : {1}", message, exception));
+            }
+        }
+
+        /// <summary>
+        /// Trace a message
+        /// </summary>
+        public void TraceError(string message)
+        {
+            if (tracerLevel == TracerLevel.Verbose || tracerLevel == TracerLevel.Error)
+            {
+                source.TraceData(TraceEventType.Error, ExceptionEvent, message);
+            }
+        }
+
+        /// <summary>
+        /// Trace something
+        /// </summary>
+        public void TraceInformation(string message)
+        {
+            if (tracerLevel == TracerLevel.Verbose)
+            {
+                source.TraceData(TraceEventType.Information, InformationEvent, message);
+            }
+        }
+
+        /// <summary>
+        /// Trace when we complete an operation
+        /// </summary>
+        public void TraceSuccessOperation(string message)
+        {
+            if (tracerLevel == TracerLevel.Verbose)
+            {
+                source.TraceData(TraceEventType.Information, NoteEvent, message);
+            }
+        }
+    }
+
+    public enum TracerLevel
+    {
+        Verbose = 0,
+        Error = 1
+    }
+
+}
