@@ -25,13 +25,15 @@ namespace MetaVideoEditorEvolved.Helper
         {
             get
             {
-                // The null check is outside the lock, so two threads arriving together can each
-                // create an instance; the last one assigned wins.
+                // Checked again inside the lock, so two threads arriving together share one instance.
                 if (tracer == null)
                 {
                     lock (syncRoot)
                     {
-                        tracer = new Tracer();
+                        if (tracer == null)
+                        {
+                            tracer = new Tracer();
+                        }
                     }
                 }
 
@@ -72,7 +74,10 @@ namespace MetaVideoEditorEvolved.Helper
 
         private Tracer()
         {
-            source = new TraceSource("MetaVideoEditorEvolved");
+            // The source lets every entry through, Level decides what is written; each entry is
+            // flushed to the file as it is traced.
+            source = new TraceSource("MetaVideoEditorEvolved", SourceLevels.All);
+            Trace.AutoFlush = true;
             // The default level is Error, so information and success messages are dropped until
             // Level is set to Verbose.
             tracerLevel = TracerLevel.Error;
