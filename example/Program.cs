@@ -25,8 +25,7 @@ namespace Example
             switch (args[0])
             {
                 case "xml":
-                    XDocument document = DownloadManager.RetrieveXmlWebRequest(args[1]);
-                    result = document;
+                    result = DownloadManager.RetrieveXmlWebRequest(args[1]);
                     break;
                 case "image":
                     Image image = DownloadManager.RetrieveImage(args[1]);
