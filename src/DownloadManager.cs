@@ -58,9 +58,11 @@ namespace MetaVideoEditorEvolved.Helper
                 if (webResponse != null)
                 {
                     Tracer.TracerInstance.TraceInformation(string.Format("End download the url : {0} - Time elapsed : {1}", url, DateTime.Now.Subtract(start)));
-                    // The response is closed in the finally block once the image is built from the
-                    // stream.
-                    return Image.FromStream(webResponse.GetResponseStream());
+                    // GDI+ reads the stream for as long as the image lives, so the image is built
+                    // from a copy and the response is closed in the finally block.
+                    MemoryStream memory = new MemoryStream();
+                    webResponse.GetResponseStream().CopyTo(memory);
+                    return Image.FromStream(memory);
                 }
             }
             catch (Exception ex)
