@@ -65,8 +65,9 @@ namespace MetaVideoEditorEvolved.Helper
             set
             {
                 this.filename = value;
-                // Clearing first means only one file receives traces at a time; setting the name
-                // again replaces the target file.
+                // Closing and clearing first means only one file receives traces at a time, and
+                // setting the same name again opens that file anew.
+                source.Close();
                 source.Listeners.Clear();
                 source.Listeners.Add(new TextWriterTraceListener(Path.Combine(ApplicationPath.Logs, filename + ".txt")));
             }

@@ -27,6 +27,9 @@ namespace MetaVideoEditorEvolved.Helper.Tests
         {
             string verbose = TraceAll(TracerLevel.Verbose);
             string errors = TraceAll(TracerLevel.Error);
+            Tracer.TracerInstance.FileName = Tracer.TracerInstance.FileName;
+            Tracer.TracerInstance.TraceError("again");
+            string again = File.ReadAllText(Path.Combine(ApplicationPath.Logs, Tracer.TracerInstance.FileName + ".txt"));
 
             Assert.Contains("Information: 1001 : started", verbose);
             Assert.Contains("Information: 1002 : done", verbose);
@@ -34,6 +37,7 @@ namespace MetaVideoEditorEvolved.Helper.Tests
             Assert.Contains("Error: 1000 : boom", errors);
             Assert.Contains("(404)", errors);
             Assert.DoesNotContain("Information", errors);
+            Assert.Contains("Error: 1000 : again", again);
         }
     }
 }
