@@ -127,6 +127,7 @@ namespace MetaVideoEditorEvolved.Helper
         public static List<KeyValuePair<string, XDocument>> UnzipXmlDocument(string url, string providerId)
         {
             // Returns null on any failure, and an empty list if the zip has no entries.
+            string cache = null;
             try
             {
                 List<KeyValuePair<string, XDocument>> result = new List<KeyValuePair<string, XDocument>>();
@@ -154,6 +155,9 @@ namespace MetaVideoEditorEvolved.Helper
                     }
                 }
                 Directory.CreateDirectory(path);
+                // The folder is made by this call, so a failed download or unzip deletes it instead
+                // of leaving it to answer as the cache for a day.
+                cache = path;
                 Tracer.TracerInstance.TraceInformation(string.Format("Start download the url : {0}", url));
                 DateTime start = DateTime.Now;
                 WebResponse webResponse = null;
@@ -204,6 +208,10 @@ namespace MetaVideoEditorEvolved.Helper
             catch (Exception ex)
             {
                 Tracer.TracerInstance.TraceError("Exception in the unzipXmlDocument for " + url, ex);
+                if (cache != null)
+                {
+                    Directory.Delete(cache, true);
+                }
                 return null;
             }
         }

@@ -75,12 +75,13 @@ namespace MetaVideoEditorEvolved.Helper.Tests
             string providerId = "helper-test-" + Guid.NewGuid();
             using (TestServer server = new TestServer(new Dictionary<string, byte[]> { { "all.zip", Zip("en.xml", "<Data />", "banners.xml", "<Banners />") } }))
             {
+                Assert.Null(DownloadManager.UnzipXmlDocument(server.BaseUrl + "missing.zip", providerId));
                 List<KeyValuePair<string, XDocument>> first = DownloadManager.UnzipXmlDocument(server.BaseUrl + "all.zip", providerId);
                 List<KeyValuePair<string, XDocument>> second = DownloadManager.UnzipXmlDocument(server.BaseUrl + "all.zip", providerId);
 
                 Assert.Equal(new[] { "en.xml:Data", "banners.xml:Banners" }, first.ConvertAll(e => e.Key + ":" + e.Value.Root.Name).ToArray());
                 Assert.Equal(new[] { "banners.xml:Banners", "en.xml:Data" }, second.ConvertAll(e => e.Key + ":" + e.Value.Root.Name).OrderBy(s => s).ToArray());
-                Assert.Equal(1, server.Requests);
+                Assert.Equal(3, server.Requests);
             }
         }
 
