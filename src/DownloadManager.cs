@@ -148,7 +148,7 @@ namespace MetaVideoEditorEvolved.Helper
                         // parse makes the whole call return null.
                         foreach (FileInfo fi in di.GetFiles())
                         {
-                            result.Add(new KeyValuePair<string, XDocument>(fi.Name, XDocument.Parse(new StreamReader(fi.FullName).ReadToEnd())));
+                            result.Add(new KeyValuePair<string, XDocument>(fi.Name, XDocument.Parse(File.ReadAllText(fi.FullName))));
                         }
                         Tracer.TracerInstance.TraceSuccessOperation(string.Format("This file ({0}) is already downloaded today", url));
                         return result;
@@ -171,36 +171,38 @@ namespace MetaVideoEditorEvolved.Helper
                 }
                 if (webResponse != null)
                 {
-                    ZipInputStream zin = new ZipInputStream(webResponse.GetResponseStream());
-                    ZipEntry entry = zin.GetNextEntry();
-                    while (entry != null)
+                    // Closing the zip stream closes the response too, also when an entry fails.
+                    using (ZipInputStream zin = new ZipInputStream(webResponse.GetResponseStream()))
                     {
-                        // Entry names are resolved against the target folder before writing, so an
-                        // entry name such as "../x" cannot land outside it.
-                        string entryPath = GetEntryPath(path, entry.Name);
-                        using (FileStream streamWriter = new FileStream(entryPath, FileMode.Create, FileAccess.Write))
+                        ZipEntry entry = zin.GetNextEntry();
+                        while (entry != null)
                         {
-                            int size;
-                            byte[] data = new byte[4096];
-                            while (true)
+                            // Entry names are resolved against the target folder before writing, so an
+                            // entry name such as "../x" cannot land outside it.
+                            string entryPath = GetEntryPath(path, entry.Name);
+                            using (FileStream streamWriter = new FileStream(entryPath, FileMode.Create, FileAccess.Write))
                             {
-                                size = zin.Read(data, 0, data.Length);
-                                if (size > 0)
+                                int size;
+                                byte[] data = new byte[4096];
+                                while (true)
                                 {
-                                    streamWriter.Write(data, 0, size);
-                                }
-                                else
-                                {
-                                    break;
+                                    size = zin.Read(data, 0, data.Length);
+                                    if (size > 0)
+                                    {
+                                        streamWriter.Write(data, 0, size);
+                                    }
+                                    else
+                                    {
+                                        break;
+                                    }
                                 }
                             }
+                            // The entry is parsed from the file just written, so what is returned
+                            // matches what the next call will read from the cache.
+                            result.Add(new KeyValuePair<string, XDocument>(entry.Name, XDocument.Parse(File.ReadAllText(entryPath))));
+                            entry = zin.GetNextEntry();
                         }
-                        // The entry is parsed from the file just written, so what is returned
-                        // matches what the next call will read from the cache.
-                        result.Add(new KeyValuePair<string, XDocument>(entry.Name, XDocument.Parse(new StreamReader(entryPath).ReadToEnd())));
-                        entry = zin.GetNextEntry();
                     }
-                    zin.Close();
                 }
                 Tracer.TracerInstance.TraceInformation(string.Format("End download the url : {0} - Time elapsed : {1}", url, DateTime.Now.Subtract(start)));
                 return result;
