@@ -258,22 +258,22 @@ namespace MetaVideoEditorEvolved.Helper
                     Stream streamResponse = webResponse.GetResponseStream();
                     // CreateNew throws if the destination already exists; the exception is logged
                     // and no file is written.
-                    FileStream fileStream = new FileStream(destination, System.IO.FileMode.CreateNew);
-
-                    int size;
-                    byte[] data = new byte[4096];
-                    while (true)
+                    using (FileStream fileStream = new FileStream(destination, System.IO.FileMode.CreateNew))
                     {
-                        size = streamResponse.Read(data, 0, data.Length);
-                        // On the last read size is 0, so writing before the check writes nothing
-                        // and is harmless.
-                        fileStream.Write(data, 0, size);
-                        if (size <= 0)
+                        int size;
+                        byte[] data = new byte[4096];
+                        while (true)
                         {
-                            break;
+                            size = streamResponse.Read(data, 0, data.Length);
+                            // On the last read size is 0, so writing before the check writes nothing
+                            // and is harmless.
+                            fileStream.Write(data, 0, size);
+                            if (size <= 0)
+                            {
+                                break;
+                            }
                         }
                     }
-                    fileStream.Close();
                     Tracer.TracerInstance.TraceInformation(string.Format("End download the url : {0} - Time elapsed : {1}", url, DateTime.Now.Subtract(start)));
                 }
             }
