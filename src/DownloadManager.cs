@@ -62,6 +62,7 @@ namespace MetaVideoEditorEvolved.Helper
                     // from a copy and the response is closed in the finally block.
                     MemoryStream memory = new MemoryStream();
                     webResponse.GetResponseStream().CopyTo(memory);
+                    memory.Position = 0;
                     return Image.FromStream(memory);
                 }
             }
