@@ -31,8 +31,7 @@ namespace MetaVideoEditorEvolved.Helper
 
             // Throws on a network failure or an HTTP error status; the callers catch it and make
             // one second attempt.
-            WebResponse webResponse = webRequest.GetResponse();
-            return webResponse;
+            return webRequest.GetResponse();
         }
 
         /// <summary>
