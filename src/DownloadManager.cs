@@ -258,7 +258,7 @@ namespace MetaVideoEditorEvolved.Helper
                     Stream streamResponse = webResponse.GetResponseStream();
                     // CreateNew throws if the destination already exists; the exception is logged
                     // and no file is written.
-                    using (FileStream fileStream = new FileStream(destination, System.IO.FileMode.CreateNew))
+                    using (FileStream fileStream = new FileStream(destination, FileMode.CreateNew))
                     {
                         int size;
                         byte[] data = new byte[4096];
