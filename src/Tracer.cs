@@ -12,7 +12,7 @@ namespace MetaVideoEditorEvolved.Helper
         /// </summary>
         private const int ExceptionEvent = 1000;
         private const int InformationEvent = 1001;
-        private const int NoteEvent = 1002;
+        private const int SuccessEvent = 1002;
 
         private static Tracer tracer;
         private TraceSource source;
@@ -137,7 +137,7 @@ namespace MetaVideoEditorEvolved.Helper
         {
             if (tracerLevel == TracerLevel.Verbose)
             {
-                source.TraceData(TraceEventType.Information, NoteEvent, message);
+                source.TraceData(TraceEventType.Information, SuccessEvent, message);
             }
         }
     }
